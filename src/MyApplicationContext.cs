@@ -322,6 +322,7 @@ namespace VelbeNo
 
         private void HelpMenuItem_Click(object sender, EventArgs e)
         {
+            System.Diagnostics.Process.Start(Program.GetResourceManager().GetString("HELP_URL"));
         }
 
 
