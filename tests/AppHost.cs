@@ -40,6 +40,11 @@ namespace VelbeNo.Tests
             return this;
         }
 
+        public void WaitForBalloon(Func<string, bool> text)
+        {
+            Wait.Until(() => Driver.Balloons().Any(text));
+        }
+
         public void Dispose()
         {
             if (Thread.IsAlive) Driver.Exit();

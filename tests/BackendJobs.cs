@@ -8,11 +8,6 @@ namespace VelbeNo.Tests
     /// <summary>Log in, upload and analysis, against stubs/backend.py.</summary>
     public class BackendJobs : IClassFixture<Backend>
     {
-        static void WaitForBalloon(AppHost app, string text)
-        {
-            Wait.Until(() => app.Driver.Balloons().Contains(text));
-        }
-
         [Fact]
         public void Login_StoresTokenAndUploadsWaitingFile()
         {
@@ -26,7 +21,7 @@ namespace VelbeNo.Tests
                 app.Driver.LoginDialog("Anmelden", "sender", "pw");
                 Assert.Null(app.Driver.LoginDialogUserName());
                 Assert.NotNull(app.Driver.RegistryValue(@"\Client", "Token"));
-                WaitForBalloon(app, "Schnellversand abgeschlossen");
+                app.WaitForBalloon(b => b == "Schnellversand abgeschlossen");
                 Assert.False(File.Exists(printed));
             }
         }
@@ -41,7 +36,7 @@ namespace VelbeNo.Tests
                 app.Driver.LoginDialog("Abbrechen");
                 Assert.Null(app.Driver.LoginDialogUserName());
                 app.Driver.Click("Status");
-                Wait.Until(() => app.Driver.Balloons().Any(b => b.EndsWith(": Warten auf upload")));
+                app.WaitForBalloon(b => b.EndsWith(": Warten auf upload"));
                 app.Driver.LoadFile(Backend.PrintedFile("%PDF-1.4"));
                 Assert.Equal("", app.Driver.LoginDialogUserName());
             }
@@ -54,10 +49,10 @@ namespace VelbeNo.Tests
             string printed = Backend.PrintedFile("%PDF-1.4");
             using (AppHost app = new AppHost(printed).Started())
             {
-                WaitForBalloon(app, "Schnellversand abgeschlossen");
+                app.WaitForBalloon(b => b == "Schnellversand abgeschlossen");
                 Assert.False(File.Exists(printed));
                 app.Driver.Click("Status");
-                WaitForBalloon(app, "Keine kürzlichen Aktivitäten");
+                app.WaitForBalloon(b => b == "Keine kürzlichen Aktivitäten");
             }
         }
 
@@ -67,7 +62,7 @@ namespace VelbeNo.Tests
             Backend.StoreToken(Backend.Login("drafter", "pw"));
             using (AppHost app = new AppHost(Backend.PrintedFile("%PDF-1.4")).Started())
             {
-                WaitForBalloon(app, "Dokument wurde als Entwurf abgelegt");
+                app.WaitForBalloon(b => b == "Dokument wurde als Entwurf abgelegt");
             }
         }
 
@@ -78,10 +73,10 @@ namespace VelbeNo.Tests
             string printed = Backend.PrintedFile("not a pdf");
             using (AppHost app = new AppHost(printed).Started())
             {
-                WaitForBalloon(app, "Upload/Analyse fehlgeschlagen");
+                app.WaitForBalloon(b => b == "Upload/Analyse fehlgeschlagen");
                 Assert.True(File.Exists(printed));
                 app.Driver.Click("Status");
-                Wait.Until(() => app.Driver.Balloons().Any(b => b.EndsWith(": Upload fehlgeschlagen")));
+                app.WaitForBalloon(b => b.EndsWith(": Upload fehlgeschlagen"));
             }
         }
     }

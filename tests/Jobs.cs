@@ -13,11 +13,6 @@ namespace VelbeNo.Tests
     {
         static readonly string ValidToken = Backend.Token("anna", "GUI", TimeSpan.FromHours(1));
 
-        static void WaitForBalloon(AppHost app, Func<string, bool> text)
-        {
-            Wait.Until(() => app.Driver.Balloons().Any(text));
-        }
-
         [Fact]
         public void Start_WritesPrinterSettingsOncePerVersionAndShowsTrayMenu()
         {
@@ -63,7 +58,7 @@ namespace VelbeNo.Tests
             {
                 Wait.Until(() => app.Driver.LoginDialogUserName() == "");
                 app.Driver.Click("Status");
-                WaitForBalloon(app, b => b.EndsWith(": Warten auf upload"));
+                app.WaitForBalloon(b => b.EndsWith(": Warten auf upload"));
             }
         }
 
@@ -98,7 +93,7 @@ namespace VelbeNo.Tests
                     Assert.True(second.Thread.Join(20000));
                 }
                 app.Driver.Click("Status");
-                WaitForBalloon(app, b => b.EndsWith(": Warten auf upload") && !b.Contains("\n"));
+                app.WaitForBalloon(b => b.EndsWith(": Warten auf upload") && !b.Contains("\n"));
             }
         }
 
@@ -109,11 +104,11 @@ namespace VelbeNo.Tests
             using (AppHost app = new AppHost().Started())
             {
                 app.Driver.Click("Status");
-                WaitForBalloon(app, b => b == "Keine kürzlichen Aktivitäten");
+                app.WaitForBalloon(b => b == "Keine kürzlichen Aktivitäten");
                 app.Driver.LoadFile(Backend.PrintedFile("%PDF-1.4"));
                 app.Driver.LoadFile(Backend.PrintedFile("%PDF-1.4"));
                 app.Driver.Click("Status");
-                WaitForBalloon(app, b => b.Split('\n').Length == 2 && b.Split('\n').All(line => line.EndsWith(": Warten auf upload")));
+                app.WaitForBalloon(b => b.Split('\n').Length == 2 && b.Split('\n').All(line => line.EndsWith(": Warten auf upload")));
             }
         }
 
