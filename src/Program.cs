@@ -151,7 +151,7 @@ namespace VelbeNo
 
                 // A second launch registers its own client channel before calling the running
                 // instance.
-                IpcChannel channel = new IpcChannel("XYZ");
+                IpcChannel channel = new IpcChannel();
                 ChannelServices.RegisterChannel(channel, false);
 
                 string uriString = @"ipc://" + remoting_channel_name + @"/EnqueueFile";

@@ -84,8 +84,9 @@ namespace VelbeNo.Tests
             using (AppHost app = new AppHost().Started())
             {
                 using (AppHost second = new AppHost(Backend.PrintedFile("%PDF-1.4")))
+                using (AppHost third = new AppHost(Backend.PrintedFile("%PDF-1.4")))
                 {
-                    Assert.True(second.Thread.Join(20000));
+                    Assert.True(second.Thread.Join(20000) && third.Thread.Join(20000));
                 }
                 Wait.Until(() => app.Driver.LoginDialogUserName() == "");
                 using (AppHost second = new AppHost())
@@ -93,7 +94,7 @@ namespace VelbeNo.Tests
                     Assert.True(second.Thread.Join(20000));
                 }
                 app.Driver.Click("Status");
-                app.WaitForBalloon(b => b.EndsWith(": Warten auf upload") && !b.Contains("\n"));
+                app.WaitForBalloon(b => b.Split('\n').Length == 2 && b.Split('\n').All(line => line.EndsWith(": Warten auf upload")));
             }
         }
 
