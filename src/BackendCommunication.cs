@@ -107,7 +107,7 @@ namespace VelbeNo
                 {
                     failed = true;
                 }
-                UploadObject upload = JsonConvert.DeserializeObject<UploadObject>(response.Content);
+                UploadObject upload = failed ? null : JsonConvert.DeserializeObject<UploadObject>(response.Content);
 
                 if (!failed && upload.Status == "ASYNC")
                 {
@@ -139,7 +139,7 @@ namespace VelbeNo
                 {
                     failed = true;
                 }
-                UploadObject upload = JsonConvert.DeserializeObject<UploadObject>(response.Content);
+                UploadObject upload = failed ? null : JsonConvert.DeserializeObject<UploadObject>(response.Content);
 
                 if (!failed && upload.Status == "IN_PROGRESS")
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace VelbeNo
 {
@@ -13,7 +14,8 @@ namespace VelbeNo
 
         public void enqueueFile(string filepath)
         {
-            appContext.loadFile(filepath);
+            // Called on a remoting thread; the list of files belongs to the UI thread.
+            Program.globalForm.Invoke(new MethodInvoker(delegate { appContext.loadFile(filepath); }));
 
         }
     }

@@ -37,6 +37,7 @@ namespace VelbeNo
             this.reg_base_key = reg_base_key;
             RegistryKey main_conf = Registry.CurrentUser.CreateSubKey(reg_base_key + @"\Client");
             jwt_token = (String)main_conf.GetValue("Token", null);
+            main_conf.Close();
 
             Application.ApplicationExit += new EventHandler(this.OnApplicationExit);
             enqueuedFiles = new Queue<QueuedFile>();
@@ -68,6 +69,7 @@ namespace VelbeNo
             {
                 main_conf.DeleteValue("Token");
             }
+            main_conf.Close();
         }
 
         private static byte[] Base64UrlDecode(string arg)
@@ -145,6 +147,7 @@ namespace VelbeNo
             this.jwt_token = jwt_token;
             RegistryKey main_conf = Registry.CurrentUser.CreateSubKey(reg_base_key + @"\Client");
             main_conf.SetValue("Token", jwt_token, RegistryValueKind.String);
+            main_conf.Close();
 
             passwordForm = null;
 

@@ -73,6 +73,7 @@ namespace VelbeNo
 
             if (reg != null && reg.GetValue("assembly_version", "").ToString().Equals(_main_assembly_version_string))
             {
+                reg.Close();
                 return;
             }
 
@@ -97,6 +98,7 @@ namespace VelbeNo
 
             // set version so that we do not re do this on every launch
             reg.SetValue("assembly_version", _main_assembly_version_string);
+            reg.Close();
         }
 
 
