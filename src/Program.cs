@@ -158,9 +158,9 @@ namespace VelbeNo
 
                 string uriString = @"ipc://" + remoting_channel_name + @"/EnqueueFile";
 
-                IEnqueueFile _obj = (IEnqueueFile)Activator.GetObject(typeof(IEnqueueFile), uriString);
+                IEnqueueFile runningInstance = (IEnqueueFile)Activator.GetObject(typeof(IEnqueueFile), uriString);
                 // Throws if the first instance has not registered the EnqueueFile service yet.
-                _obj.enqueueFile(args[0]);
+                runningInstance.enqueueFile(args[0]);
             }
 
         }
