@@ -112,12 +112,12 @@ namespace VelbeNo
             String payload = jwt_token.Split('.')[1];
             byte[] payload_bytes = Base64UrlDecode(payload);
             String payload_json = Encoding.UTF8.GetString(payload_bytes);
-            TokenPayloadObject payload2 = JsonConvert.DeserializeObject<TokenPayloadObject>(payload_json);
+            TokenPayloadObject tokenPayload = JsonConvert.DeserializeObject<TokenPayloadObject>(payload_json);
 
-            if (payload2.Permissions == null) { return null; }
-            if (!payload2.Permissions.Contains("GUI")) { return null; }
+            if (tokenPayload.Permissions == null) { return null; }
+            if (!tokenPayload.Permissions.Contains("GUI")) { return null; }
 
-            return payload2;
+            return tokenPayload;
         }
 
         String LoggedInUserName()
@@ -132,13 +132,13 @@ namespace VelbeNo
         bool TokenExpiringOrExpired()
         {
             if (jwt_token == null) return true;
-            TokenPayloadObject payload2 = GetTokenPayload();
-            if (payload2 == null)
+            TokenPayloadObject tokenPayload = GetTokenPayload();
+            if (tokenPayload == null)
             {
                 return true; // Can do the right thing here 
                              // (it doesn't have to be valid for GUI, as long as we _think_ it is and server lets us in it is fine)
             }
-            return payload2.expiringSoonOrExpired();
+            return tokenPayload.expiringSoonOrExpired();
         }
 
 
